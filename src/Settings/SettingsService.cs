@@ -1,4 +1,3 @@
-using HTTPProtorol.Models.Config;
 using Newtonsoft.Json;
 using System;
 using System.IO;

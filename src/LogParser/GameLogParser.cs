@@ -133,8 +133,8 @@ namespace Agent.Modules.LogParser {
 		}
 
 		/// <summary>
-		/// Walks back to the nearest '[' before the match and reads the timestamp from there. If
-		/// that bracket is not a timestamp, a later one in the text may be matched instead.
+		/// Walks back to the start of the match's line and reads the timestamp from there. If that
+		/// line has no timestamp, a later one in the text may be matched instead.
 		/// </summary>
 		private static string GetTimestamp(int index, string logContent, Regex timestampRegex)
 		{
@@ -142,7 +142,7 @@ namespace Agent.Modules.LogParser {
 			while (start > 0)
 			{
 				start--;
-				if (logContent[start] == '[')
+				if (logContent[start] == '\n')
 				{
 					break;
 				}

@@ -1,0 +1,5 @@
+namespace Agent.Modules.SteamVR;
+
+public class SteamVRService
+{
+}

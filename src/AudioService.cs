@@ -269,8 +269,11 @@ public class AudioService
         // Blocks the caller for the configured delay after the switch, before the choice is
         // written to settings.
         Task.Delay(settings.AudioDeviceChangeDelay).Wait();
-        // Written to AudioDevice whether the switch was for playback or capture.
-        settings.AudioDevice = adi;
+        // A playback switch is written to AudioDevice, a capture switch to CaptureDevice.
+        if (isPlayback)
+            settings.AudioDevice = adi;
+        else
+            settings.CaptureDevice = adi;
         _settingsService.UpdateSettings(settings);
         return setRes;
     }

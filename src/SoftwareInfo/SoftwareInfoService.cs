@@ -193,9 +193,9 @@ namespace Agent.Modules.SoftwareInfo {
 						}
 
 						var manifest = System.IO.File.ReadAllText(manifestPath);
-						// Strips the "game\" prefix to leave the folder name, e.g.
+						// Strips the game folder and separator to leave the folder name, e.g.
 						// "C:\Builds\Game\1.2" with pathToGame "C:\Builds\Game" gives "1.2".
-						var version = pathToVersion.Replace(pathToGame + @"\", "");
+						var version = pathToVersion.Replace(pathToGame + Path.DirectorySeparatorChar, "");
 
 						// Only an empty version field is filled from the folder name, and only the
 						// first matching key style is touched; a non-empty value stays as written.
@@ -237,8 +237,8 @@ namespace Agent.Modules.SoftwareInfo {
 		}
 
 		/// <summary>
-		/// Despite the name, returns the Saved/Config/WindowsNoEditor folder, creating it if
-		/// needed, not the Tracking.ini file path.
+		/// Returns the path of Tracking.ini in the Saved/Config/WindowsNoEditor folder, creating
+		/// the folder if needed.
 		/// </summary>
 		public string PathToTrackingIni(string gamePath, string build)
 		{
@@ -267,7 +267,7 @@ namespace Agent.Modules.SoftwareInfo {
 
 				var trackingIni = Path.Combine(configPath, "Tracking.ini");
 
-				return configPath;
+				return trackingIni;
 			}
 			catch (System.Exception ex)
 			{
@@ -397,9 +397,11 @@ namespace Agent.Modules.SoftwareInfo {
 			var manifestDirectory = Path.GetDirectoryName(manifestPath);
 			var manifestNameWithoutExtension = Path.GetFileNameWithoutExtension(_manifestName);
 			var backups = Directory.GetFiles(manifestDirectory).Where(p => Path.GetFileName(p).StartsWith(manifestNameWithoutExtension) && !p.Contains(_manifestName)).ToList();
-			// Ordinal name order, not time order. Because the stamp is ddMMyyyy, the "last" backup
-			// is the one with the highest day number, not the most recent.
-			var backupsSorted = backups.OrderBy(f => f);
+			// Ordered by the time in the name (Manifest_ddMMyyyy_HHmmss.json), so the last backup is
+			// the most recent.
+			var backupsSorted = backups.OrderBy(f => DateTime.ParseExact(
+				Path.GetFileNameWithoutExtension(f).Substring(manifestNameWithoutExtension.Length + 1),
+				"ddMMyyyy_HHmmss", System.Globalization.CultureInfo.InvariantCulture));
 			var lastBackupPath = backupsSorted.LastOrDefault();
 
 			try

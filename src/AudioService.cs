@@ -207,8 +207,8 @@ public class AudioService
                 _agentInfoService.UpdatingAudio = true;
                 if (adi == null)
                     return false;
-                var muted = false;
-                var set = false;
+                var muted = true;
+                var set = true;
                 var device = _controller.GetDevice(adi.Id);
                 if (device == null)
                     return false;
@@ -221,7 +221,7 @@ public class AudioService
 
                 if (device.IsMuted != adi.IsMuted)
                 {
-                    muted = device.MuteAsync(adi.IsMuted).Result;
+                    muted = device.MuteAsync(adi.IsMuted).Result == adi.IsMuted;
                 }
 
                 if (adi.IsDefaultDevice && !device.IsDefaultDevice && isPlayback)
@@ -233,8 +233,8 @@ public class AudioService
                     set = SetDevice(device, adi, isPlayback);
                 }
 
-                // True only when both a mute change and a default switch happened and succeeded; a
-                // call that changes just the volume, or only one of the two, returns false.
+                // True when each mute change and default switch asked for succeeded; a call that
+                // changes just the volume returns true.
                 return muted && set;
             }
             finally

@@ -48,6 +48,9 @@ public class AudioTests
         var now = _agentInfoService.CurrentMediaInfo.CurrentPlaybackDevice;
         Assert.Equal((device.Id, (ushort)30, wanted.IsMuted), (now.Id, now.Volume, now.IsMuted));
         Assert.Equal(device.Id, new SettingsService { ConfigRoot = _settingsService.ConfigRoot }.Settings.Item().AudioDevice.Id);
+
+        Assert.True(_audioService.UpdateAudioProperties(new AudioDeviceInfo { Id = device.Id, Volume = 40, IsMuted = device.IsMuted, IsDefaultDevice = true }, true));
+        Assert.False(_agentInfoService.CurrentMediaInfo.CurrentPlaybackDevice.IsMuted);
     }
 
     [Fact]

@@ -52,7 +52,7 @@ namespace Agent.Modules.LocalMplayer {
 				RedirectStandardOutput = false
 			};
 
-			var process = new Process
+			using var process = new Process
 			{
 				StartInfo = startInfo
 			};
@@ -85,7 +85,7 @@ namespace Agent.Modules.LocalMplayer {
 		{
 			SetMPVPlaylist(_playlistPath);
 
-			var args = $"-playlist={Path.Combine(_playlistPath, "playlist.txt")} -loop-playlist=inf  -shuffle  " + _args;
+			var args = $"-playlist=\"{Path.Combine(_playlistPath, "playlist.txt")}\" -loop-playlist=inf  -shuffle  " + _args;
 			return args;
 		}
 

@@ -27,9 +27,9 @@ public class AgentFixture
     {
         var config = Path.Combine(Folder, "config");
         Directory.CreateDirectory(config);
-        Directory.CreateDirectory(Path.Combine(Folder, "videos"));
-        File.WriteAllText(Path.Combine(Folder, "videos", "a.mp4"), "");
-        File.WriteAllText(Path.Combine(Folder, "videos", "b.mp4"), "");
+        Directory.CreateDirectory(Path.Combine(Folder, "my videos"));
+        File.WriteAllText(Path.Combine(Folder, "my videos", "a.mp4"), "");
+        File.WriteAllText(Path.Combine(Folder, "my videos", "b.mp4"), "");
         File.WriteAllText(Path.Combine(config, "settings.json"), JsonConvert.SerializeObject(new
         {
             value = new AgentSettings
@@ -45,7 +45,7 @@ public class AgentFixture
                 {
                     MPVPath = Scratch.Script(Folder, "mpv", "sleep 30"),
                     MPVstandartArguments = "--fullscreen",
-                    MPVPlaylistPath = Path.Combine(Folder, "videos")
+                    MPVPlaylistPath = Path.Combine(Folder, "my videos")
                 }
             }
         }));
@@ -120,7 +120,7 @@ public class RouteTests : IClassFixture<AgentFixture>
     public async Task ObsIsLaunchedWithItsSceneAndClosed()
     {
         Assert.Equal("OBS started", await Post<string>("obs/launch"));
-        Assert.Equal("--startstreaming --scene WithName", Scratch.Args(Path.Combine(_agent.Folder, "obs")));
+        Assert.Equal(new[] { "--startstreaming", "--scene", "WithName" }, Scratch.Args(Path.Combine(_agent.Folder, "obs")));
         var obs = Process.GetProcessesByName("obs").Single().Id;
 
         Assert.Equal("OBS stopped", await Post<string>("obs/close"));
@@ -130,11 +130,11 @@ public class RouteTests : IClassFixture<AgentFixture>
     [Fact]
     public async Task PlayerLoopsThePlaylistOfItsFolderAndStops()
     {
-        var videos = Path.Combine(_agent.Folder, "videos");
+        var videos = Path.Combine(_agent.Folder, "my videos");
 
         Assert.Equal("Started", await Post<string>("player/start"));
-        Assert.StartsWith($"-playlist={Path.Combine(videos, "playlist.txt")} -loop-playlist=inf",
-            Scratch.Args(Path.Combine(_agent.Folder, "mpv")));
+        Assert.Equal(new[] { $"-playlist={Path.Combine(videos, "playlist.txt")}", "-loop-playlist=inf" },
+            Scratch.Args(Path.Combine(_agent.Folder, "mpv")).Take(2));
         Assert.Equal(new[] { Path.Combine(videos, "a.mp4"), Path.Combine(videos, "b.mp4") },
             File.ReadAllLines(Path.Combine(videos, "playlist.txt")).Order());
         var mpv = Process.GetProcessesByName("mpv").Single().Id;

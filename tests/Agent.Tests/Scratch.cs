@@ -41,12 +41,12 @@ static class Scratch
     }
 
     /// <summary>
-    /// A shell script that writes its arguments to its own path plus ".args", then runs body.
+    /// A shell script that writes its arguments, one a line, to its own path plus ".args", then runs body.
     /// </summary>
     public static string Script(string folder, string name, string body)
     {
         var path = Path.Combine(folder, name);
-        File.WriteAllText(path, "#!/bin/sh\necho \"$@\" > \"$0.args\"\n" + body + "\n");
+        File.WriteAllText(path, "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$0.args\"\n" + body + "\n");
         File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         return path;
     }
@@ -66,10 +66,10 @@ static class Scratch
     /// <summary>
     /// The arguments that a script of Script ran with, once it has written them.
     /// </summary>
-    public static string Args(string script)
+    public static string[] Args(string script)
     {
         Assert.True(Eventually(() => File.Exists(script + ".args") && File.ReadAllText(script + ".args") != ""));
-        return File.ReadAllText(script + ".args").Trim();
+        return File.ReadAllLines(script + ".args");
     }
 
     public static bool IsGone(int pid) => !Directory.Exists($"/proc/{pid}");

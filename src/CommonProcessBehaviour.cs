@@ -70,7 +70,7 @@ class CommonProcessBehaviour : IProcessBehaviour
         try
         {
             log.Information("Prepare to start process " + pd.AppName + " " + pd.Path);
-            Process process = new Process();
+            using Process process = new Process();
             process.StartInfo.UseShellExecute = pd.UseShellExecute;
             // Configure the process using the StartInfo properties.
             process.StartInfo.WorkingDirectory = Path.GetDirectoryName(pd.Path);
@@ -95,7 +95,7 @@ class CommonProcessBehaviour : IProcessBehaviour
 
 
             // The registry keeps one descriptor per Name: a lookup failure is treated as "none
-            // registered", and an existing entry is replaced by the new one.
+            // registered", and an existing entry is replaced by the new one, its watcher disposed.
             ProcessDescriptor oldDescriptor = null;
             try
             {
@@ -108,6 +108,11 @@ class CommonProcessBehaviour : IProcessBehaviour
             if (oldDescriptor != null)
             {
                 _registry.Remove(oldDescriptor);
+                if (_processWatchers.Remove(oldDescriptor, out var oldWatcher))
+                {
+                    oldWatcher.OnProcessStopped -= OnProcessStopped;
+                    oldWatcher.Dispose();
+                }
             }
 
             log.Information($"Try add process {pd.AppName} {pd.Path} to registry");
@@ -247,6 +252,13 @@ class CommonProcessBehaviour : IProcessBehaviour
             catch (Exception Exp)
             {
                 log.Error(Exp, "error stopping process " + pd?.Path);
+                if (IsRunning(pd.PID))
+                    return new StartProcessResult()
+                    {
+                        ProcessDescriptor = pd,
+                        ErrorText = Exp.Message,
+                        Error = StartProcessError.SVR_ERROR_EXCEPTION
+                    };
             }
 
             pd.IsRun = false;

@@ -9,7 +9,7 @@ using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using Serilog;
 
-using pathLib = System.IO.Path;
+using System.IO;
 
 namespace Agent.Modules;
 
@@ -84,7 +84,7 @@ public class AudioService
                 {
                     _isPlaying = true;
 
-                    var soundPath = pathLib.Combine(
+                    var soundPath = Path.Combine(
                         "Resources",
                         "Audio",
                         "Talmetia_TransitionMusic.wav");

@@ -249,14 +249,14 @@ class CommonProcessBehaviour : IProcessBehaviour
                 log.Information($"Try to kill process {process.ProcessName} {pd.Name} {pd.Path}");
                 KillProcessAndChildren(process);
             }
-            catch (Exception Exp)
+            catch (Exception exp)
             {
-                log.Error(Exp, "error stopping process " + pd?.Path);
+                log.Error(exp, "error stopping process " + pd?.Path);
                 if (IsRunning(pd.PID))
                     return new StartProcessResult()
                     {
                         ProcessDescriptor = pd,
-                        ErrorText = Exp.Message,
+                        ErrorText = exp.Message,
                         Error = StartProcessError.SVR_ERROR_EXCEPTION
                     };
             }

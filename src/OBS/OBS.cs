@@ -40,9 +40,9 @@ namespace Agent.Modules.OBS
             KillCurrentOBS();
 
 			Process proc = new System.Diagnostics.Process();
-			var param = _settingsService.Settings.Item().ShowNameOnStream ? _withNameScene : _withoutNameScene;
+			var scene = _settingsService.Settings.Item().ShowNameOnStream ? _withNameScene : _withoutNameScene;
 
-			var args = _args + " --scene " + param;
+			var args = _args + " --scene " + scene;
 			try
 			{
 				proc.StartInfo.WorkingDirectory = _path;

@@ -19,7 +19,7 @@ namespace Agent.Modules.Settings {
 
 		private string _configRoot;
 		private string _buildsRoot;
-		private bool _isUpating;
+		private bool _isUpdating;
 		private int _programPort;
 		private string _devconRoot;
 
@@ -108,24 +108,24 @@ namespace Agent.Modules.Settings {
         /// Re-entrant calls made during an update are ignored, not queued.
         /// </summary>
         internal void UpdateSettings(AgentSettings settings) {
-            if (_isUpating) return;
+            if (_isUpdating) return;
 
             try {
-                _isUpating = true;
+                _isUpdating = true;
                 Settings.Update(settings);
             }
             finally {
-                _isUpating = false;
+                _isUpdating = false;
             }
         }
 		public bool SaveTalmetiaGlobalSettings(TalmetiaGlobalSettings talmetiaGlobalSettings)
 		{
-			var TalmetiaGlobalSettingsPath = Settings.Item().TalmetiaGlobalSettingsPath;
+			var talmetiaGlobalSettingsPath = Settings.Item().TalmetiaGlobalSettingsPath;
             var talmetiaGlobalSettingsString = JsonConvert.SerializeObject(talmetiaGlobalSettings, Formatting.Indented);
 
 			try
 			{
-				File.WriteAllText(TalmetiaGlobalSettingsPath, talmetiaGlobalSettingsString);
+				File.WriteAllText(talmetiaGlobalSettingsPath, talmetiaGlobalSettingsString);
 				return true;
 			}
 			catch (IOException e)

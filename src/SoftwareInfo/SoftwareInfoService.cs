@@ -170,7 +170,7 @@ namespace Agent.Modules.SoftwareInfo {
 				return new List<string>();
 			}
 
-			var manifestsPath = new List<string>();
+			var manifests = new List<string>();
 
 			try
 			{
@@ -208,7 +208,7 @@ namespace Agent.Modules.SoftwareInfo {
 							manifest = manifest.Replace("\"BuildVersion\": \"\"", $"\"BuildVersion\": \"{version}\"");
 						}
 
-						manifestsPath.Add(manifest);
+						manifests.Add(manifest);
 					}
 				}
 			}
@@ -217,7 +217,7 @@ namespace Agent.Modules.SoftwareInfo {
 				log.Error($"Directory not found: {ex.Message}");
 			}
 
-			return manifestsPath;
+			return manifests;
 		}
 
 		/// <summary>

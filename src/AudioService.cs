@@ -70,7 +70,7 @@ public class AudioService
         if (_isPlaying)
             return Task.CompletedTask;
 
-        System.Threading.Tasks.Task task = System.Threading.Tasks.Task.Run(() =>
+        Task task = Task.Run(() =>
         {
             lock (_playLock)
             {
@@ -135,7 +135,7 @@ public class AudioService
 
     public async Task<List<AudioDeviceInfo>> GetDevices(AudioSwitcher.AudioApi.DeviceType type)
     {
-        var devices = _controller?.GetDevices(type,
+        return _controller?.GetDevices(type,
             AudioSwitcher.AudioApi.DeviceState.Active)?.Select(device =>
                 new AudioDeviceInfo()
                 {
@@ -145,7 +145,6 @@ public class AudioService
                     FullName = device.FullName,
                     Id = device.Id
                 }).ToList();
-        return devices;
     }
 
     public async Task<AudioDeviceInfo> GetCurrentDevice(AudioSwitcher.AudioApi.DeviceType type)
@@ -162,7 +161,7 @@ public class AudioService
             if (device == null)
                 return null;
 
-            var adi = new AudioDeviceInfo()
+            return new AudioDeviceInfo()
             {
                 IsMuted = device.IsMuted,
                 IsDefaultDevice = device.IsDefaultDevice,
@@ -170,8 +169,6 @@ public class AudioService
                 FullName = device.FullName,
                 Id = device.Id
             };
-
-            return adi;
         }
         catch (Exception ex)
         {
@@ -183,14 +180,12 @@ public class AudioService
 
     public async Task<AudioDeviceInfo> GetDefaultAudioDevice()
     {
-        var adi = _settingsService.Settings.Item().AudioDevice;
-        return adi;
+        return _settingsService.Settings.Item().AudioDevice;
     }
 
     public async Task<AudioDeviceInfo> GetDefaultCaptureDevice()
     {
-        var adi = _settingsService.Settings.Item().CaptureDevice;
-        return adi;
+        return _settingsService.Settings.Item().CaptureDevice;
     }
 
     public bool UpdateAudioProperties(AudioDeviceInfo adi, bool isPlayback)
@@ -248,7 +243,7 @@ public class AudioService
         }
     }
 
-    private bool SetDevice(AudioSwitcher.AudioApi.CoreAudio.CoreAudioDevice device, AudioDeviceInfo adi,
+    private bool SetDevice(CoreAudioDevice device, AudioDeviceInfo adi,
         bool isPlayback)
     {
         if (isPlayback)

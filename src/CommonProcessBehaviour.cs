@@ -352,10 +352,7 @@ class CommonProcessBehaviour : IProcessBehaviour
             }
 
             string logsDirectoryPath = string.Join(Path.DirectorySeparatorChar.ToString(), listOfPaths.Take(lastGameIndex + 1));
-            string savedFolder = "Saved";
-            string logsFolder = "Logs";
-            string savedPath = Path.Combine(logsDirectoryPath, savedFolder);
-            string logsPath = Path.Combine(savedPath, logsFolder);
+            string logsPath = Path.Combine(logsDirectoryPath, "Saved", "Logs");
 
             var logsDir = new DirectoryInfo(logsPath);
             if (logsDir.Exists)

@@ -85,8 +85,7 @@ namespace Agent.Modules.LocalMplayer {
 		{
 			SetMPVPlaylist(_playlistPath);
 
-			var args = $"-playlist=\"{Path.Combine(_playlistPath, "playlist.txt")}\" -loop-playlist=inf  -shuffle  " + _args;
-			return args;
+			return $"-playlist=\"{Path.Combine(_playlistPath, "playlist.txt")}\" -loop-playlist=inf  -shuffle  " + _args;
 		}
 
 		public async Task<string> StopPlaylist() {
@@ -100,8 +99,7 @@ namespace Agent.Modules.LocalMplayer {
 		/// Kills every process named mpv, including ones this service did not start.
 		/// </summary>
 		private void CloseOpened() {
-            var arg = "mpv";
-            var procs = Process.GetProcessesByName(arg);
+            var procs = Process.GetProcessesByName("mpv");
             foreach (var proc in procs) {
                 _processesService.KillProcessById(proc.Id);
             }

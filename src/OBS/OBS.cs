@@ -39,7 +39,7 @@ namespace Agent.Modules.OBS
             // only the one started here is left.
             KillCurrentOBS();
 
-			Process proc = new System.Diagnostics.Process();
+			Process proc = new Process();
 			var scene = _settingsService.Settings.Item().ShowNameOnStream ? _withNameScene : _withoutNameScene;
 
 			var args = _args + " --scene " + scene;
@@ -83,8 +83,7 @@ namespace Agent.Modules.OBS
         private void KillCurrentOBS()
         {
 
-			var arg = _settingsService.Settings.Item().ObsProcName;
-            var procs = Process.GetProcessesByName(arg);
+            var procs = Process.GetProcessesByName(_settingsService.Settings.Item().ObsProcName);
             foreach(var proc in procs) {
 				_processesService.KillProcessById(proc.Id);
 			}

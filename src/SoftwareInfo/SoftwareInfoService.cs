@@ -152,8 +152,7 @@ namespace Agent.Modules.SoftwareInfo {
 				return null;
 			if (!File.Exists(manifestPath))
 				return null;
-			var manifest = System.IO.File.ReadAllText(manifestPath);
-			return manifest;
+			return File.ReadAllText(manifestPath);
 		}
 
 		/// <summary>
@@ -192,7 +191,7 @@ namespace Agent.Modules.SoftwareInfo {
 							continue;
 						}
 
-						var manifest = System.IO.File.ReadAllText(manifestPath);
+						var manifest = File.ReadAllText(manifestPath);
 						// Strips the game folder and separator to leave the folder name, e.g.
 						// "C:\Builds\Game\1.2" with pathToGame "C:\Builds\Game" gives "1.2".
 						var version = pathToVersion.Replace(pathToGame + Path.DirectorySeparatorChar, "");
@@ -265,11 +264,9 @@ namespace Agent.Modules.SoftwareInfo {
 				if (!Directory.Exists(configPath))
 					Directory.CreateDirectory(configPath);
 
-				var trackingIni = Path.Combine(configPath, "Tracking.ini");
-
-				return trackingIni;
+				return Path.Combine(configPath, "Tracking.ini");
 			}
-			catch (System.Exception ex)
+			catch (Exception ex)
 			{
 				log.Error(ex.Message);
 				return null;
@@ -298,7 +295,7 @@ namespace Agent.Modules.SoftwareInfo {
 
 				using (MD5 md5 = MD5.Create())
 				{
-					byte[] inputBytes = System.Text.Encoding.ASCII.GetBytes(result);
+					byte[] inputBytes = Encoding.ASCII.GetBytes(result);
 					byte[] hash = md5.ComputeHash(inputBytes);
 					// Gives 32 uppercase hex characters, with the dashes from BitConverter
 					// removed.
@@ -309,7 +306,7 @@ namespace Agent.Modules.SoftwareInfo {
 					return md5result;
 				}
 			}
-			catch (System.Exception ex)
+			catch (Exception ex)
 			{
 				log.Error(ex.Message);
 				return null;

@@ -285,20 +285,20 @@ class CommonProcessBehaviour : IProcessBehaviour
     /// </summary>
     private void OnProcessStopped(object sender, EventArgs e)
     {
-        AppProcessWatcher appProcessInfo = sender as AppProcessWatcher;
-        if (appProcessInfo == null)
+        AppProcessWatcher watcher = sender as AppProcessWatcher;
+        if (watcher == null)
             return;
 
-        if (appProcessInfo.Model?.ExePath != null)
+        if (watcher.Model?.ExePath != null)
         {
-            ProcessDescriptor oldDescriptor =
-                _processWatchers.FirstOrDefault(pair => pair.Value == appProcessInfo).Key;
-            if (oldDescriptor != null)
+            ProcessDescriptor descriptor =
+                _processWatchers.FirstOrDefault(pair => pair.Value == watcher).Key;
+            if (descriptor != null)
             {
                 try
                 {
-                    oldDescriptor.IsRun = false;
-                    _registry.Update(oldDescriptor);
+                    descriptor.IsRun = false;
+                    _registry.Update(descriptor);
                 }
                 catch (Exception)
                 {
